@@ -1,0 +1,11 @@
+using System;
+
+namespace Daldeno.Util
+{
+    public class ConexaoException : Exception
+    {
+        public ConexaoException(string mensagem) : base(mensagem)
+        {
+        }
+    }
+}
