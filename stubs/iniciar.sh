@@ -43,8 +43,8 @@ for banco in ems2espe ems2espe_cavalo daldeno cavalo; do
     fi
 done
 
-escuta 5433 || setsid nohup /usr/bin/python3 proxy_openedge.py >>$SAIDA/proxy.log 2>&1 </dev/null &
-escuta 2525 || setsid nohup /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:2525 >>$SAIDA/smtp.log 2>&1 </dev/null &
+escuta 5433 || { setsid nohup /usr/bin/python3 proxy_openedge.py >>$SAIDA/proxy.log 2>&1 </dev/null & }
+escuta 2525 || { setsid nohup /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:2525 >>$SAIDA/smtp.log 2>&1 </dev/null & }
 for espera in $(seq 50); do escuta 5433 && escuta 2525 && exit 0; sleep 0.2; done
 echo "iniciar.sh: the proxy or the SMTP sink did not start; see $SAIDA" >&2
 exit 1
