@@ -58,7 +58,7 @@ namespace Daldeno.Integrate
             else if (crit == Criticidade.MEDIA || crit == Criticidade.NORMAL)
                 cache = "INT-2";
 
-            return Convert.ToString(conexaoLeitura.ExecuteScalar("select ISNULL(valor,0) from param_integrate where cache='" + cache + "'", banco));
+            return Convert.ToString(conexaoLeitura.ExecuteScalar("select ISNULL(valor,0) from param_integrate where cache='" + cache + "'", banco), CultureInfo.InvariantCulture);
         }
 
 

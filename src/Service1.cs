@@ -2,6 +2,7 @@ using System;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using System.Timers;
+using System.Threading;
 using System.Configuration;
 
 using Daldeno.Util;
@@ -97,13 +98,14 @@ namespace Daldeno.Integrate
 
         protected override void OnStop()
         {
-            conexao_ems2espe_daldeno.FechaConexao();
-            conexao_ems2espe_cavalo.FechaConexao();
+            timerMinuto.Stop();
+            timerMinutoCm.Stop();
+            // Waits for a tick that is still running before closing its connection.
+            lock (timerMinuto) conexao_ems2espe_daldeno.FechaConexao();
+            lock (timerMinutoCm) conexao_ems2espe_cavalo.FechaConexao();
 
             Log.Instance.Logger(LevelLog.info, "Serviço Parado.");
             Email.enviaEmailsSistema(ConfigurationManager.AppSettings["email"], "Serviço de Integração Parado", "O serviço de integração foi parado, mais informações no arquivo de log (App/C:/log).", "");
-            timerMinuto.Stop();
-            timerMinutoCm.Stop();
         }
 
         /// <summary>
@@ -113,6 +115,9 @@ namespace Daldeno.Integrate
         /// </summary>
         private void minuto1Timer_Tick(object sender, EventArgs e)
         {
+            // A tick that comes while the previous one still runs is skipped.
+            if (!Monitor.TryEnter(timerMinuto))
+                return;
             try
             {
                 contador3Minutos++;
@@ -154,9 +159,10 @@ namespace Daldeno.Integrate
                     }
                 }
 
-                // Runs about hourly (60 ticks). The write connection is opened only here and
-                // always closed in finally, even when a delete throws.
-                if (contadorDelete == 60)
+                // Runs about hourly (60 ticks), or on the next tick when that one fails. The write
+                // connection is opened only here and always closed in finally, even when a delete
+                // throws.
+                if (contadorDelete >= 60)
                 {
                     if (modoDiagnostico)
                     {
@@ -194,6 +200,10 @@ namespace Daldeno.Integrate
                 Email.enviaEmailsSistema(ConfigurationManager.AppSettings["email"], "Erro no serviço de integração de dados", "Houve alguma exceção no serviço de integração. Verificar arquivo de log (App/C:/log).", "");
                 Log.Instance.Logger(LevelLog.info, "[daldeno] Erro: " + ex.Message);
             }
+            finally
+            {
+                Monitor.Exit(timerMinuto);
+            }
         }
 
         /// <summary>
@@ -202,6 +212,8 @@ namespace Daldeno.Integrate
         /// </summary>
         private void minuto1CavaloTimer_Tick(object sender, EventArgs e)
         {
+            if (!Monitor.TryEnter(timerMinutoCm))
+                return;
             try
             {
                 contador3MinutosCavalo++;
@@ -240,7 +252,7 @@ namespace Daldeno.Integrate
                     }
                 }
 
-                if (contadorDeleteCavalo == 60)
+                if (contadorDeleteCavalo >= 60)
                 {
                     if (modoDiagnostico)
                     {
@@ -275,6 +287,10 @@ namespace Daldeno.Integrate
             {
                 Email.enviaEmailsSistema(ConfigurationManager.AppSettings["email"], "Erro no serviço de integração de dados", "Houve alguma exceção no serviço de integração. Verificar arquivo de log (App/C:/log).", "");
                 Log.Instance.Logger(LevelLog.info, "[cavalo] Erro: " + ex.Message);
+            }
+            finally
+            {
+                Monitor.Exit(timerMinutoCm);
             }
         }
 

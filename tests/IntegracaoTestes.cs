@@ -1,4 +1,8 @@
 using System;
+using System.Configuration;
+using System.Data.Odbc;
+using System.Threading;
+using System.Threading.Tasks;
 using Daldeno.Table;
 using Daldeno.Util;
 using Xunit;
@@ -52,6 +56,39 @@ namespace Daldeno.Integrate.Tests
             }
             finally { servico.Parar(); }
         }
+
+        /// <summary>
+        /// A tick that comes while the previous one still runs (held here by a lock on
+        /// param_integrate) is skipped, so no row is applied twice.
+        /// </summary>
+        [Fact]
+        public void TickQueChegaComOAnteriorRodandoEPulado()
+        {
+            Erp("daldeno", "insert into pub.\"ld-integrar-sql\" values (1, 'cliente', 'codigo=1;nome=A;cidade=X', 'I', 1)");
+            Servico servico = new Servico();
+            servico.Iniciar();
+            try
+            {
+                Task primeiro, segundo;
+                using (OdbcConnection trava = new OdbcConnection(ConfigurationManager.ConnectionStrings["daldeno"].ConnectionString))
+                {
+                    trava.Open();
+                    OdbcTransaction transacao = trava.BeginTransaction();
+                    new OdbcCommand("lock table param_integrate", trava, transacao).ExecuteNonQuery();
+                    primeiro = Task.Run(() => servico.Tick("daldeno"));
+                    Assert.True(SpinWait.SpinUntil(() => Esperando() == 1, 10000));
+                    segundo = Task.Run(() => servico.Tick("daldeno"));
+                    SpinWait.SpinUntil(() => segundo.IsCompleted || Esperando() == 2, 10000);
+                    transacao.Rollback();
+                }
+                Task.WaitAll(primeiro, segundo);
+                Assert.Equal("1:A:X", Clientes("daldeno"));
+                Assert.DoesNotContain("Erro", LogNovo());
+            }
+            finally { servico.Parar(); }
+        }
+
+        private static int Esperando() => int.Parse(Valor("daldeno", "select count(*) from pg_locks where not granted"));
 
         /// <summary>
         /// A row that fails stops its tick: the rows before it stay applied, the error is mailed

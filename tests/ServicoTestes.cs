@@ -43,7 +43,8 @@ namespace Daldeno.Integrate.Tests
         }
 
         /// <summary>
-        /// The 60th tick deletes the rows at or below INT-1 (situacao 1) and INT-2 (situacao 2).
+        /// The 60th tick deletes the rows at or below INT-1 (situacao 1) and INT-2 (situacao 2); when it
+        /// fails, the next tick does.
         /// </summary>
         [Fact]
         public void LimpezaDeHoraEmHoraApagaSoOsJaIntegradosDeCadaFila()
@@ -63,6 +64,13 @@ namespace Daldeno.Integrate.Tests
                     Assert.Equal("", Ids(banco, 1));
                     Assert.Equal("4", Ids(banco, 2));
                 }
+
+                // A failed 60th tick (row 6's table is missing) leaves the cleanup to the next tick.
+                servico.Definir("contadorDelete", 59);
+                Erp("daldeno", "insert into pub.\"ld-integrar-sql\" values (6, 'fornecedor', 'codigo=6', 'E', 1)");
+                servico.Tick("daldeno");
+                servico.Tick("daldeno");
+                Assert.Equal("", Ids("daldeno", 2));
             }
             finally { servico.Parar(); }
         }
