@@ -26,6 +26,7 @@ if [ ! -d $DADOS ]; then
     runuser -u postgres -- $PGBIN/initdb -D $DADOS -U integrate -A trust >/dev/null
 fi
 if ! escuta 5432; then
+    rm -f $DADOS/postmaster.pid  # left by a server that a previous session's end killed
     install -o postgres /dev/null $SAIDA/postgresql.log
     runuser -u postgres -- $PGBIN/pg_ctl -D $DADOS -l $SAIDA/postgresql.log -w \
         -o "-c listen_addresses=127.0.0.1 -p 5432 -k /tmp -c datestyle=iso,mdy" start
