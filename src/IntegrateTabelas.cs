@@ -101,7 +101,7 @@ namespace Daldeno.Integrate
         {
             
             Invoke tabela = new Invoke();
-            DataSet execute = new DataSet();
+            DataSet registros;
 
             string sqlSelect = String.Empty;
             String dados = string.Empty;
@@ -110,9 +110,6 @@ namespace Daldeno.Integrate
             String ultid = "";
 
             char op = ' ';
-
-            String mensagemErro = String.Empty;
-            String mensagem = String.Empty;
 
             Boolean test = (crit == Criticidade.TESTE);
 
@@ -139,20 +136,20 @@ namespace Daldeno.Integrate
             }
 
             // Rows are read ordered by id, so the stored id rises with each applied row.
-            execute = conexaoEms2EspeLeitura.ExecuteReading(sqlSelect);
+            registros = conexaoEms2EspeLeitura.ExecuteReading(sqlSelect);
 
             IntegrarWPedVenda(conexaoEms2EspeLeitura, banco);
 
 
             if (modoDiagnostico && !test)
             {
-                Log.Instance.Logger(LevelLog.info, "[" + banco + "] Registros selecionados:" +execute.Tables[0].Rows.Count);
+                Log.Instance.Logger(LevelLog.info, "[" + banco + "] Registros selecionados:" +registros.Tables[0].Rows.Count);
             }
 
             // The control id is saved after each row, not once at the end. If a row throws, the
             // earlier rows stay marked as copied, and the next run starts right after the last row
             // that was applied.
-            foreach (DataRow row in execute.Tables[0].Rows)
+            foreach (DataRow row in registros.Tables[0].Rows)
             {
                 
                 id_ = Convert.ToString(row[0]);
