@@ -18,11 +18,10 @@ namespace Daldeno.Integrate
         IntegrateTabelas integrateTabelas;
 
         /// <summary>
-        /// Neither Forms timer is ever started; the work is driven only by the two System.Timers
+        /// The Forms timer is never started; the work is driven only by the two System.Timers
         /// fields.
         /// </summary>
         System.Windows.Forms.Timer minuto1Timer;
-        System.Windows.Forms.Timer minuto3Timer;
 
         /// <summary>
         /// One timer per ERP database (daldeno and cavalo), both firing every 60 s on thread-pool
@@ -30,8 +29,6 @@ namespace Daldeno.Integrate
         /// </summary>
         System.Timers.Timer timerMinuto = new System.Timers.Timer();
         System.Timers.Timer timerMinutoCm = new System.Timers.Timer();
-
-        string metodo = string.Empty;
 
         bool modoDiagnostico = false;
         
